@@ -1,0 +1,16 @@
+using System.Text.Json;
+using Windows.Devices.Geolocation;
+
+namespace EzanVakti.Services;
+
+/// <summary>
+/// Possible outcomes of asking Windows for the user's location.
+/// </summary>
+public enum LocationStatus
+{
+    Success,
+    AccessDenied,
+    Timeout,
+    NotSupported,
+    Failed
+}
