@@ -20,7 +20,7 @@ public sealed class AdhanService
     public static AdhanService Instance => _instance.Value;
 
     private const string AfPlay = "/usr/bin/afplay";
-    private static readonly string[] SupportedExtensions =
+    internal static readonly string[] SupportedExtensions =
         [".mp3", ".wav", ".m4a", ".aac", ".aiff", ".aif", ".caf", ".mpeg", ".mpga", ".mp4"];
 
     private Process? _player;

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Windows.Devices.Geolocation;
 
 namespace EzanVakti.Services;
 

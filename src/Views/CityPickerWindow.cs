@@ -101,6 +101,6 @@ public sealed class CityRow
     /// <summary>
     /// Invariant culture keeps a dot separator in every locale, e.g. 41.0082 becomes "41.01".
     /// </summary>
-    public string Sub => $"{City.Country} · {City.Method}  ({City.Latitude.ToString("0.00", CultureInfo.InvariantCulture)}" +
+    public string Sub => $"{City.CountryName} · {City.Method}  ({City.Latitude.ToString("0.00", CultureInfo.InvariantCulture)}" +
                          $", {City.Longitude.ToString("0.00", CultureInfo.InvariantCulture)})";
 }
