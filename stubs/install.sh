@@ -4,8 +4,10 @@
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
 need=""
-for pair in Xvfb:xvfb xprintidle:xprintidle xset:x11-xserver-utils xdotool:xdotool dbus-run-session:dbus /usr/bin/python3:python3; do
-  command -v "${pair%%:*}" >/dev/null 2>&1 || need="$need ${pair#*:}"
+# python3-dbus and python3-gi serve the tray scripts in ../shared/tray and the tray test.
+for pair in Xvfb:xvfb xprintidle:xprintidle xset:x11-xserver-utils xdotool:xdotool dbus-run-session:dbus \
+            /usr/bin/python3:python3 /usr/lib/python3/dist-packages/dbus:python3-dbus /usr/lib/python3/dist-packages/gi:python3-gi; do
+  command -v "${pair%%:*}" >/dev/null 2>&1 || [ -e "${pair%%:*}" ] || need="$need ${pair#*:}"
 done
 if [ -n "$need" ]; then
   apt-get update -qq
