@@ -54,13 +54,19 @@ public sealed class PrayerService
     public NextPrayerInfo? NextAfter(DateTime now)
     {
         var date = DateOnly.FromDateTime(now);
-        var today = Day(date);
-        if (today == null) return null;
-        for (int i = 0; i < today.Length; i++)
-            if (today[i] > now)
-                return new NextPrayerInfo { Prayer = (PrayerType)i, PrayerTime = today[i], TimeRemaining = today[i] - now };
-        var fajr = Day(date.AddDays(1))![0];
-        return new NextPrayerInfo { Prayer = PrayerType.Fajr, PrayerTime = fajr, IsNextDay = true, TimeRemaining = fajr - now };
+        if (Day(date) == null) return null;
+        // Yesterday's Yatsı can fall after midnight far north, so it is looked at first.
+        for (int offset = -1; offset <= 1; offset++)
+        {
+            var times = Day(date.AddDays(offset))!;
+            for (int i = 0; i < times.Length; i++)
+                if (times[i] > now)
+                    return new NextPrayerInfo
+                    {
+                        Prayer = (PrayerType)i, PrayerTime = times[i], IsNextDay = offset > 0, TimeRemaining = times[i] - now,
+                    };
+        }
+        return null;
     }
 
     /// <summary>Kayıtlı yerin o günkü altı vakti; yer seçilmemişse null. Tarih ve yer başına saklanır.</summary>
