@@ -62,7 +62,7 @@ public sealed class ConfigService
 
     public async Task LoadAsync()
     {
-        var text = File.Exists(AppPaths.Config) ? await File.ReadAllTextAsync(AppPaths.Config) : null;
+        var text = File.Exists(AppPaths.Config) ? await File.ReadAllTextAsync(AppPaths.Config).ConfigureAwait(false) : null;
         Config = Read(text);
     }
 
@@ -76,12 +76,13 @@ public sealed class ConfigService
 
     public async Task SaveAsync()
     {
-        await _saveGate.WaitAsync();
+        // Nothing here needs the UI thread, so a save never waits for it.
+        await _saveGate.WaitAsync().ConfigureAwait(false);
         try
         {
             // Written beside and then moved over, so a crash mid-write leaves the old file whole.
             var tmp = AppPaths.Config + ".tmp";
-            await File.WriteAllTextAsync(tmp, JsonSerializer.Serialize(Config, Json));
+            await File.WriteAllTextAsync(tmp, JsonSerializer.Serialize(Config, Json)).ConfigureAwait(false);
             File.Move(tmp, AppPaths.Config, overwrite: true);
         }
         finally { _saveGate.Release(); }

@@ -49,25 +49,33 @@ public sealed class DownloadPack
 
     /// <summary>
     /// Downloads the files in order with progress over their total size; a file already in place
-    /// is skipped. Cancelling keeps the half-done file, which the next install resumes.
+    /// is skipped. Cancelling keeps the half-done file, which the next install resumes. Progress is
+    /// reported at each file's start and then at most ten times a second, so that the window's
+    /// queue of updates is empty by the time the install ends.
     /// </summary>
     internal static async Task InstallFilesAsync(IReadOnlyList<PackFile> files, Action<string, double?> report, CancellationToken token)
     {
         long total = Math.Max(1, files.Sum(f => f.Size)), done = 0;
+        var clock = System.Diagnostics.Stopwatch.StartNew();
         for (int i = 0; i < files.Count; i++)
         {
             var f = files[i];
-            var name = Path.GetFileName(f.Target);
             if (!File.Exists(f.Target))
             {
                 token.ThrowIfCancellationRequested();
                 Directory.CreateDirectory(Path.GetDirectoryName(f.Target)!);
-                var verb = Downloader.PartialLength(f.Target) > 0 ? "Kaldığı yerden sürüyor" : "İndiriliyor";
-                await Downloader.DownloadAsync(f.Url, f.Target,
-                    got => report($"{verb} {i + 1}/{files.Count}: {name}", (done + got) / (double)total), token);
+                var text = (Downloader.PartialLength(f.Target) > 0 ? "Kaldığı yerden sürüyor" : "İndiriliyor")
+                           + $" {i + 1}/{files.Count}: {Path.GetFileName(f.Target)}";
+                report(text, done / (double)total);
+                clock.Restart();
+                await Downloader.DownloadAsync(f.Url, f.Target, got =>
+                {
+                    if (clock.ElapsedMilliseconds < 100) return;
+                    clock.Restart();
+                    report(text, (done + got) / (double)total);
+                }, token);
             }
             done += f.Size;
-            report($"{i + 1}/{files.Count}: {name}", done / (double)total);
         }
     }
 }

@@ -94,20 +94,23 @@ public partial class PackWindow : Window
 
         try
         {
+            string done;
             if (_kind == PackKind.Image)
             {
                 var n = await ImagePackService.Instance.InstallAsync(row.Pack, Report, _cts.Token);
-                StatusText.Text = $"Tamam — {n} görsel kuruldu.";
+                done = $"Tamam — {n} görsel kuruldu.";
             }
             else
             {
                 var (placed, existing) = await AdhanPackService.Instance.InstallAsync(row.Pack, Report, _cts.Token);
-                StatusText.Text = existing > 0
+                done = existing > 0
                     ? $"Tamam — {placed} vakit kuruldu, {existing} vakit zaten doluydu."
                     : $"Tamam — {placed} vakit kuruldu.";
             }
-            // Reloads the list so it reflects the state after installing.
+            // Reloads the list so it reflects the state after installing. The reload clears the
+            // status line, so the result is shown after it.
             await LoadAsync();
+            StatusText.Text = done;
         }
         catch (OperationCanceledException)
         {

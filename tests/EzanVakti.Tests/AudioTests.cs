@@ -9,8 +9,10 @@ namespace EzanVakti.Tests;
 /// afplay and osascript stand-ins.</summary>
 public class AudioTests
 {
-    /// <summary>What afplay logged since `from`: "play &lt;path&gt;" and "end &lt;path&gt;".</summary>
-    private static string[] Played(int from) => Log("afplay.log").Skip(from).Select(l => l[(l.IndexOf(' ') + 1)..]).ToArray();
+    /// <summary>What afplay logged since `from` ("play &lt;path&gt;", "end &lt;path&gt;"), of this test's files
+    /// where they are given (an earlier test's player may end in the meantime).</summary>
+    private static string[] Played(int from, params string[] files) => Log("afplay.log").Skip(from)
+        .Select(l => l[(l.IndexOf(' ') + 1)..]).Where(l => files.Length == 0 || files.Any(l.EndsWith)).ToArray();
 
     private static MediaState State()
     {
@@ -46,7 +48,7 @@ public class AudioTests
         Assert.False(State().Playing);
         await WaitFor(() => Played(from).Contains("end " + song));
         Assert.Equal(["play " + song, "play " + adhan, "end " + adhan, "play " + dua, "end " + dua,
-                      "play " + sabah, "end " + sabah, "end " + song], Played(from));
+                      "play " + sabah, "end " + sabah, "end " + song], Played(from, song, adhan, dua, sabah));
 
         // Tesbihat waits for the chosen delay.
         var timer = Field<System.Timers.Timer>(AdhanService.Instance, "_tesbihatTimer");
@@ -60,20 +62,20 @@ public class AudioTests
     {
         Reset();
         ClearAdhans("2-Ogle", "4-Aksam", "Dua");
-        Wav(Path.Combine(AppPaths.Adhans, "2-Ogle", "ogle.wav"), 0.2);
+        var ogle = Wav(Path.Combine(AppPaths.Adhans, "2-Ogle", "ogle.wav"), 0.2);
         var aksam = Wav(Path.Combine(AppPaths.Adhans, "4-Aksam", "aksam.wav"), 5);
-        Wav(Path.Combine(AppPaths.Adhans, "Dua", "dua.wav"), 0.2);
+        var dua = Wav(Path.Combine(AppPaths.Adhans, "Dua", "dua.wav"), 0.2);
         int from = Log("afplay.log").Length;
         ConfigService.Instance.Config.AdhanEnabled = false;
         AdhanService.Instance.OnPrayerTime(PrayerType.Dhuhr);
         ConfigService.Instance.Config.AdhanEnabled = true;
 
         AdhanService.Instance.OnPrayerTime(PrayerType.Maghrib);
-        await WaitFor(() => Played(from).Length > 0);
+        await WaitFor(() => Played(from, aksam).Length > 0);
         Assert.True(AdhanService.Instance.IsPlaying);
         AdhanService.Instance.Stop();
         await Task.Delay(1000);
-        Assert.Equal(["play " + aksam], Played(from));
+        Assert.Equal(["play " + aksam], Played(from, ogle, aksam, dua));
         Assert.False(AdhanService.Instance.IsPlaying);
     }
 
@@ -94,12 +96,12 @@ public class AudioTests
         var paused = State();
         Assert.Equal(("a", 0, 3, 1.5, false), (paused.Title, paused.Index, paused.Count, paused.Duration, paused.Playing));
         await Task.Delay(2000);
-        Assert.DoesNotContain("end " + files[2], Played(from));
+        Assert.DoesNotContain("end " + files[2], Played(from, files));
         Assert.Equal(paused.Position, State().Position, 1);
         MediaService.Instance.ResumeAfterAdhan();
         await WaitFor(() => Played(from).Contains("end " + files[0]));
         Assert.Equal(["play " + files[2], "end " + files[2], "play " + files[1], "end " + files[1],
-                      "play " + files[0], "end " + files[0]], Played(from));
+                      "play " + files[0], "end " + files[0]], Played(from, files));
 
         // What the user paused stays paused after an adhan; Prev wraps to the end of the library.
         MediaService.Instance.Play(files[2]);
@@ -111,7 +113,9 @@ public class AudioTests
         Assert.Equal((2, true), (State().Index, State().Playing));
         MediaService.Instance.Next();
         Assert.Equal("a", State().Title);
-        MediaService.Instance.Toggle();
+        // The last track is left to end, so no player is left behind.
+        MediaService.Instance.Play(files[0]);
+        await WaitFor(() => !State().Playing);
     }
 
     [Fact]

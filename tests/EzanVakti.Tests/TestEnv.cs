@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Themes.Fluent;
+using Avalonia.Threading;
 using EzanVakti.Services;
 using Xunit;
 
@@ -33,7 +34,8 @@ public static class TestEnv
     [ModuleInitializer]
     internal static void Init()
     {
-        Environment.SetEnvironmentVariable("HOME", Path.Combine(Root, "home"));
+        // GetFolderPath gives "" for a home folder that does not exist.
+        Environment.SetEnvironmentVariable("HOME", Directory.CreateDirectory(Path.Combine(Root, "home")).FullName);
         Environment.SetEnvironmentVariable("EZAN_STUB_LOG", Logs);
     }
 
@@ -57,6 +59,8 @@ public static class TestEnv
         while (!condition())
         {
             if (sw.Elapsed.TotalSeconds > seconds) throw new TimeoutException("condition not met");
+            // Jobs posted at a low priority (window progress reports) run here as they would on an idle UI thread.
+            if (Dispatcher.UIThread.CheckAccess()) Dispatcher.UIThread.RunJobs();
             await Task.Delay(50);
         }
     }
@@ -107,12 +111,13 @@ public sealed class StubServer : IDisposable
     public readonly string Url;
     private readonly Process _process;
 
-    public StubServer(string version = "1.0.1")
+    /// <param name="rate">bytes a second for file bodies (0: no limit)</param>
+    public StubServer(string version = "1.0.1", int rate = 0)
     {
         Run("python3", Path.Combine(TestEnv.Repo, "stubs", "make-data.py"), Data, "--version", version);
         _process = Process.Start(new ProcessStartInfo("python3")
         {
-            ArgumentList = { Path.Combine(TestEnv.Repo, "stubs", "server.py"), "--data", Data, "--port", "0" },
+            ArgumentList = { Path.Combine(TestEnv.Repo, "stubs", "server.py"), "--data", Data, "--port", "0", "--rate", rate.ToString() },
             RedirectStandardOutput = true, RedirectStandardError = true,
         })!;
         _process.ErrorDataReceived += (_, _) => { };
