@@ -20,7 +20,7 @@ public sealed class AdhanPackService
         // A folder is judged before anything is downloaded, so this pack's own first file does not
         // make its folder count as full.
         var empty = pack.Files.Where(f => AdhanService.Instance.FindExtraFile(Folder(f)) == null).ToList();
-        await DownloadPack.InstallFilesAsync(empty, report, token);
+        await DownloadPack.InstallFilesAsync(empty, report, token).ConfigureAwait(false);
         return (empty.Count, pack.Count - empty.Count);
     }
 

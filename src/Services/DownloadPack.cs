@@ -30,7 +30,7 @@ public sealed class DownloadPack
     {
         var server = Downloader.RequireUrl(ConfigService.Instance.Config.PackServerUrl, "Paket sunucusu");
         var catalogue = new Uri(server.AbsoluteUri.TrimEnd('/') + (kind == PackKind.Image ? "/image.json" : "/adhan.json"));
-        var root = await Downloader.GetJsonAsync(catalogue);
+        var root = await Downloader.GetJsonAsync(catalogue).ConfigureAwait(false);
         var packs = new List<DownloadPack>();
         foreach (var p in root.GetProperty("packs").EnumerateArray())
         {
@@ -73,7 +73,7 @@ public sealed class DownloadPack
                     if (clock.ElapsedMilliseconds < 100) return;
                     clock.Restart();
                     report(text, (done + got) / (double)total);
-                }, token);
+                }, token).ConfigureAwait(false);
             }
             done += f.Size;
         }

@@ -16,7 +16,7 @@ public sealed class ImagePackService
     public async Task<int> InstallAsync(DownloadPack pack, Action<string, double?> report, CancellationToken token)
     {
         var missing = pack.Files.Where(f => !File.Exists(f.Target)).ToList();
-        await DownloadPack.InstallFilesAsync(missing, report, token);
+        await DownloadPack.InstallFilesAsync(missing, report, token).ConfigureAwait(false);
         return missing.Count;
     }
 }

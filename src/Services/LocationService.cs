@@ -23,7 +23,7 @@ public sealed class LocationService
         try
         {
             var url = Downloader.RequireUrl(ConfigService.Instance.Config.IpLocationUrl, "Konum servisi");
-            var root = await Downloader.GetJsonAsync(url);
+            var root = await Downloader.GetJsonAsync(url).ConfigureAwait(false);
             if (root.TryGetProperty("success", out var ok) && ok.ValueKind == JsonValueKind.False) return null;
             if (!root.TryGetProperty("latitude", out var lat) || lat.ValueKind != JsonValueKind.Number ||
                 !root.TryGetProperty("longitude", out var lon) || lon.ValueKind != JsonValueKind.Number)

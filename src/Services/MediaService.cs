@@ -206,7 +206,8 @@ public sealed class MediaService
         lock (_lock)
         {
             var t = _track;
-            state = new MediaState(t?.Path ?? "", t?.Title ?? "", t?.Album ?? "", _index, _library.Count,
+            // Before the first track the count is 0, which the home window shows as "Kitaplık için ☰".
+            state = new MediaState(t?.Path ?? "", t?.Title ?? "", t?.Album ?? "", _index, t == null ? 0 : _library.Count,
                 Math.Min(_clock.Elapsed.TotalSeconds, _duration > 0 ? _duration : double.MaxValue),
                 _duration, _player != null && !_paused);
         }

@@ -36,7 +36,7 @@ public sealed class UpdateService
         try
         {
             var feed = Downloader.RequireUrl(ConfigService.Instance.Config.UpdateFeedUrl, "Güncelleme akışı");
-            var root = await Downloader.GetJsonAsync(feed);
+            var root = await Downloader.GetJsonAsync(feed).ConfigureAwait(false);
             var text = root.GetProperty("version").GetString() ?? "";
             if (Full(Version.Parse(text)) <= Full(Current)) return null;
 
@@ -46,7 +46,7 @@ public sealed class UpdateService
             var dir = bundle != null ? Path.GetDirectoryName(bundle)! : Path.Combine(Path.GetTempPath(), "EzanVakti-update");
             Directory.CreateDirectory(dir);
             var zip = Path.Combine(dir, $".update-{text}.zip");
-            await Downloader.DownloadAsync(new Uri(feed, root.GetProperty("url").GetString()), zip, _ => { }, CancellationToken.None);
+            await Downloader.DownloadAsync(new Uri(feed, root.GetProperty("url").GetString()), zip, _ => { }, CancellationToken.None).ConfigureAwait(false);
 
             unpack = Path.Combine(dir, $".update-{text}");
             if (Directory.Exists(unpack)) Directory.Delete(unpack, true);
@@ -81,7 +81,10 @@ public sealed class UpdateService
         }
     }
 
-    /// <summary>Hazır sürümü paketin yerine koyar ve başlatır; olmazsa false ve LastError.</summary>
+    /// <summary>
+    /// Hazır sürümü paketin yerine koyar ve başlatır; olmazsa false ve LastError. Uygulanamayan
+    /// sürüm bırakılır, böylece her tikte yeniden denenmez; bir sonraki denetim onu yeniden hazırlar.
+    /// </summary>
     public bool ApplyAndRestart()
     {
         if (StagedApp == null || !Directory.Exists(StagedApp))
@@ -93,6 +96,7 @@ public sealed class UpdateService
         if (bundle == null)
         {
             LastError = "Program bir .app paketinden çalışmıyor; güncelleme uygulanamadı";
+            Discard();
             return false;
         }
         var old = bundle + ".old";
@@ -120,8 +124,16 @@ public sealed class UpdateService
         catch (Exception e)
         {
             LastError = "Güncelleme uygulanamadı: " + e.Message;
+            Discard();
             return false;
         }
+    }
+
+    private void Discard()
+    {
+        try { if (StagedApp != null && Directory.Exists(StagedApp)) Directory.Delete(StagedApp, true); } catch { }
+        StagedApp = null;
+        StagedVersion = null;
     }
 
     private static string? BundlePath()

@@ -19,11 +19,13 @@ public static class Downloader
             ? uri
             : throw new InvalidOperationException($"{what} adresi ayarlı değil (config.json)");
 
+    // The awaits here and in the services need no UI thread: ConfigureAwait(false) keeps file and
+    // zip work off it.
     public static async Task<JsonElement> GetJsonAsync(Uri uri, CancellationToken token = default)
     {
-        using var response = await Client.GetAsync(uri, token);
+        using var response = await Client.GetAsync(uri, token).ConfigureAwait(false);
         response.EnsureSuccessStatusCode();
-        using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync(token));
+        using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync(token).ConfigureAwait(false));
         return doc.RootElement.Clone();
     }
 
@@ -40,7 +42,7 @@ public static class Downloader
         long have = PartialLength(dest);
         using var request = new HttpRequestMessage(HttpMethod.Get, uri);
         if (have > 0) request.Headers.Range = new RangeHeaderValue(have, null);
-        using var response = await Client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token);
+        using var response = await Client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token).ConfigureAwait(false);
         if (response.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
         {
             // The part is already the whole file, or longer than it: keep the one, restart the other.
@@ -51,22 +53,22 @@ public static class Downloader
                 return;
             }
             File.Delete(part);
-            await DownloadAsync(uri, dest, progress, token);
+            await DownloadAsync(uri, dest, progress, token).ConfigureAwait(false);
             return;
         }
         // A server that ignores the Range header sends the whole file again.
         if (response.StatusCode == HttpStatusCode.OK) have = 0;
         response.EnsureSuccessStatusCode();
 
-        await using (var input = await response.Content.ReadAsStreamAsync(token))
+        await using (var input = await response.Content.ReadAsStreamAsync(token).ConfigureAwait(false))
         await using (var output = new FileStream(part, have > 0 ? FileMode.Append : FileMode.Create))
         {
             var buffer = new byte[81920];
             int n;
             progress(have);
-            while ((n = await input.ReadAsync(buffer, token)) > 0)
+            while ((n = await input.ReadAsync(buffer, token).ConfigureAwait(false)) > 0)
             {
-                await output.WriteAsync(buffer.AsMemory(0, n), token);
+                await output.WriteAsync(buffer.AsMemory(0, n), token).ConfigureAwait(false);
                 have += n;
                 progress(have);
             }

@@ -83,8 +83,11 @@ public class DownloadTests
         // Staged outside a bundle (the test runner is none), applying is refused.
         using var server = new StubServer("2.1.0");
         Assert.Equal("2.1.0", await updates.CheckAndStageAsync());
+        var staged = updates.StagedApp!;
         Assert.False(updates.ApplyAndRestart());
         Assert.StartsWith("Program bir .app paketinden çalışmıyor", updates.LastError);
+        // Dropped, so the tick does not try it again every second.
+        Assert.Equal((null, false), (updates.StagedVersion, Directory.Exists(staged)));
 
         // With a bundle, the staged one takes its place and is started.
         var bundle = Path.Combine(Root, "apps", "Ezan Vakti.app");
