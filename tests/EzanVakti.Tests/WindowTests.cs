@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -118,7 +117,7 @@ public class WindowTests
         window.Close();
     }
 
-    private static async Task<(CityPickerWindow, Button)> AutoLocate(string? table)
+    private static async Task<(CityPickerWindow, Button)> AutoLocate()
     {
         var picker = new CityPickerWindow();
         picker.Show();
@@ -134,23 +133,23 @@ public class WindowTests
     {
         Reset();
         using var server = new StubServer();
-        var (picker, _) = await AutoLocate(null);
+        var (picker, _) = await AutoLocate();
         Assert.False(picker.IsVisible);
         Assert.Equal(("İstanbul", "Europe/Istanbul"), (ConfigService.Instance.Config.CityName, ConfigService.Instance.Config.TimeZoneId));
         Assert.Contains("İstanbul", File.ReadAllText(AppPaths.Config));
 
         // Far from every listed city: the coordinates under the service's name.
         File.WriteAllText(Path.Combine(server.Data, "ip-table.tsv"), "127.0.0.0/8\t-54.8\t-68.3\tUshuaia\n");
-        (picker, _) = await AutoLocate(null);
+        (picker, _) = await AutoLocate();
         Assert.Equal(("Ushuaia", -54.8, (string?)null), (ConfigService.Instance.Config.CityName,
             ConfigService.Instance.Config.Latitude!.Value, ConfigService.Instance.Config.TimeZoneId));
 
         // An address the table lacks, then no server at all.
         File.WriteAllText(Path.Combine(server.Data, "ip-table.tsv"), "10.0.0.0/8\t1\t1\tX\n");
-        var (open, button) = await AutoLocate(null);
+        var (open, button) = await AutoLocate();
         Assert.Equal((true, "Konum bulunamadı — elle seçin"), (open.IsVisible, button.Content));
         ConfigService.Instance.Config.IpLocationUrl = "http://127.0.0.1:9/ip";
-        (open, button) = await AutoLocate(null);
+        (open, button) = await AutoLocate();
         Assert.Equal((true, "Konum bulunamadı — elle seçin"), (open.IsVisible, button.Content));
     }
 }
