@@ -87,6 +87,8 @@ public partial class PackWindow : Window
         void Report(string text, double? ratio)
             => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
             {
+                // A report that runs after the install has ended would cover its result.
+                if (!_busy) return;
                 StatusText.Text = text;
                 Progress.IsIndeterminate = ratio is null;
                 if (ratio is { } v) Progress.Value = v;

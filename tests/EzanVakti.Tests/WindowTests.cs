@@ -97,6 +97,9 @@ public class WindowTests
 
         Click(window, "InstallButton");
         await WaitFor(() => Text(window, "StatusText") == "Tamam — 4 görsel kuruldu.");
+        // No late progress report covers the result.
+        await WaitFor(() => false, 0.5).ContinueWith(_ => { });
+        Assert.Equal("Tamam — 4 görsel kuruldu.", Text(window, "StatusText"));
         Assert.Equal(4, Directory.GetFiles(AppPaths.Slides, "Doğa-*.png").Length);
         Assert.Equal("kurulu", ((PackRow)list.Items[0]!).Status);
 
