@@ -98,7 +98,7 @@ public class WindowTests
         Click(window, "InstallButton");
         await WaitFor(() => Text(window, "StatusText") == "Tamam — 4 görsel kuruldu.");
         // No late progress report covers the result.
-        await WaitFor(() => false, 0.5).ContinueWith(_ => { });
+        for (int i = 0; i < 10; i++) { Avalonia.Threading.Dispatcher.UIThread.RunJobs(); await Task.Delay(50); }
         Assert.Equal("Tamam — 4 görsel kuruldu.", Text(window, "StatusText"));
         Assert.Equal(4, Directory.GetFiles(AppPaths.Slides, "Doğa-*.png").Length);
         Assert.Equal("kurulu", ((PackRow)list.Items[0]!).Status);
