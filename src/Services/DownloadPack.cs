@@ -48,10 +48,9 @@ public sealed class DownloadPack
     }
 
     /// <summary>
-    /// Downloads the files in order with progress over their total size; a file already in place
-    /// is skipped. Cancelling keeps the half-done file, which the next install resumes. Progress is
-    /// reported at each file's start and then at most ten times a second, so that the window's
-    /// queue of updates is empty by the time the install ends.
+    /// Downloads the files in order with progress over their total size; the callers pass only
+    /// files not yet in place. Cancelling keeps the half-done file, which the next install resumes.
+    /// Progress is reported at each file's start and then at most ten times a second.
     /// </summary>
     internal static async Task InstallFilesAsync(IReadOnlyList<PackFile> files, Action<string, double?> report, CancellationToken token)
     {
@@ -60,21 +59,18 @@ public sealed class DownloadPack
         for (int i = 0; i < files.Count; i++)
         {
             var f = files[i];
-            if (!File.Exists(f.Target))
+            token.ThrowIfCancellationRequested();
+            Directory.CreateDirectory(Path.GetDirectoryName(f.Target)!);
+            var text = (Downloader.PartialLength(f.Target) > 0 ? "Kaldığı yerden sürüyor" : "İndiriliyor")
+                       + $" {i + 1}/{files.Count}: {Path.GetFileName(f.Target)}";
+            report(text, done / (double)total);
+            clock.Restart();
+            await Downloader.DownloadAsync(f.Url, f.Target, got =>
             {
-                token.ThrowIfCancellationRequested();
-                Directory.CreateDirectory(Path.GetDirectoryName(f.Target)!);
-                var text = (Downloader.PartialLength(f.Target) > 0 ? "Kaldığı yerden sürüyor" : "İndiriliyor")
-                           + $" {i + 1}/{files.Count}: {Path.GetFileName(f.Target)}";
-                report(text, done / (double)total);
+                if (clock.ElapsedMilliseconds < 100) return;
                 clock.Restart();
-                await Downloader.DownloadAsync(f.Url, f.Target, got =>
-                {
-                    if (clock.ElapsedMilliseconds < 100) return;
-                    clock.Restart();
-                    report(text, (done + got) / (double)total);
-                }, token).ConfigureAwait(false);
-            }
+                report(text, (done + got) / (double)total);
+            }, token).ConfigureAwait(false);
             done += f.Size;
         }
     }
