@@ -62,6 +62,8 @@ public sealed class AdhanService
     private List<string> _queue = [];
     private int _queueIndex = -1;
     private int _duaIndex = -1;
+    // Bumped by each new queue, so a process it cut off cannot advance it from its exit callback.
+    private int _queueGeneration;
 
     public string BaseFolder { get; private set; } = string.Empty;
 
@@ -205,6 +207,7 @@ public sealed class AdhanService
     /// <summary>Çalınacak dosya listesi: varsa ezan, sonra dua. Bu sırayla seri çalınır.</summary>
     private void PlayQueue(List<string> files, int duaIndex)
     {
+        bool duaEnded;
         lock (_lock)
         {
             // Any running sound is cut and background music paused before the new queue replaces
@@ -215,7 +218,12 @@ public sealed class AdhanService
             _duaIndex = duaIndex;
             // Starting at -1 lets PlayNext advance to index 0.
             _queueIndex = -1;
+            _queueGeneration++;
+            duaEnded = _duaPlaying;
+            _duaPlaying = false;
         }
+        // A Dua that was cut is reported here, since its exit callback no longer runs the queue.
+        if (duaEnded) DuaStateChanged?.Invoke(false);
         PlayNext();
     }
 
@@ -223,11 +231,12 @@ public sealed class AdhanService
     {
         string? next;
         bool isDua;
+        int generation;
         lock (_lock)
         {
+            generation = _queueGeneration;
             _queueIndex++;
-            // Past the last file: clear the queue and let the music play again. This is the only
-            // place ResumeAfterAdhan is called.
+            // Past the last file: clear the queue and let the music play again. Stop does the same.
             if (_queueIndex >= _queue.Count)
             {
                 // Queue bitti: sırayı sıfırla, müzik tekrar açılsın
@@ -238,25 +247,25 @@ public sealed class AdhanService
             }
             next = _queue[_queueIndex];
             isDua = (_queueIndex == _duaIndex);
+            if (isDua) _duaPlaying = true;
         }
 
         // DuaStateChanged is raised outside the lock, so handlers do not run while _lock is held.
-        if (isDua)
-        {
-            _duaPlaying = true;
-            DuaStateChanged?.Invoke(true);
-        }
+        if (isDua) DuaStateChanged?.Invoke(true);
 
         // Files chain through the exit callback: each one starts only when the previous afplay
         // process ends.
         StartProcess(next, () =>
         {
-            // Process biter bitmez sıradakini çal
-            if (_duaPlaying)
+            // Process biter bitmez sıradakini çal. A process cut off by a newer queue leaves it alone.
+            bool duaEnded;
+            lock (_lock)
             {
+                if (generation != _queueGeneration) return;
+                duaEnded = _duaPlaying;
                 _duaPlaying = false;
-                DuaStateChanged?.Invoke(false);
             }
+            if (duaEnded) DuaStateChanged?.Invoke(false);
             PlayNext();
         });
     }
@@ -274,10 +283,12 @@ public sealed class AdhanService
                 };
                 psi.ArgumentList.Add(file);
                 var proc = new Process { StartInfo = psi, EnableRaisingEvents = true };
-                // Exited arrives on a thread-pool thread, so the next file in the queue is started
-                // from there.
-                proc.Exited += (_, _) => onExit();
+                // Exited arrives on a thread-pool thread that holds the process's own lock, which
+                // Dispose also takes; the next file is started from a task of its own, so a new
+                // queue disposing this process under _lock does not wait on a callback waiting on it.
+                proc.Exited += (_, _) => Task.Run(onExit);
                 proc.Start();
+                _player?.Dispose();
                 _player = proc;
             }
             catch
@@ -395,6 +406,7 @@ public sealed class AdhanService
 
     public void Stop()
     {
+        bool duaEnded;
         lock (_lock)
         {
             // The queue is cleared first so nothing further is queued after the current sound is
@@ -403,14 +415,14 @@ public sealed class AdhanService
             _queueIndex = -1;
             _tesbihatTimer.Stop();
             StopInternal();
-        }
-        // The Dua flag is cleared and reported outside the lock, so listeners learn the
-        // supplication ended early.
-        if (_duaPlaying)
-        {
+            // A killed and disposed process raises no Exited, so the music is resumed here.
+            MediaService.Instance.ResumeAfterAdhan();
+            duaEnded = _duaPlaying;
             _duaPlaying = false;
-            DuaStateChanged?.Invoke(false);
         }
+        // The Dua flag is cleared inside the lock and reported outside it, so listeners learn the
+        // supplication ended early.
+        if (duaEnded) DuaStateChanged?.Invoke(false);
     }
 
     private void StopInternal()

@@ -69,11 +69,12 @@ public sealed class CityService
             }
             catch { }
 
+            // Arama sırasında her tuşta ~35k normalizasyonu yapmayalım. The keys are set before the
+            // list, so a thread that sees the list loaded without the lock finds them too.
+            _searchKeys = list.Select(c => Normalize(c.Name + " " + c.Province + " " + c.CountryName)).ToArray();
             // If reading fails partway, the rows read so far are kept and the list still counts as
             // loaded.
             _cities = list;
-            // Arama sırasında her tuşta ~35k normalizasyonu yapmayalım.
-            _searchKeys = list.Select(c => Normalize(c.Name + " " + c.Province + " " + c.CountryName)).ToArray();
         }
     }
 

@@ -281,10 +281,10 @@ public partial class FlyoutWindow : Window
 
     private void CityButton_Click(object sender, RoutedEventArgs e)
     {
-        // Hidden first so the topmost flyout doesn't cover the modal picker.
+        // Hidden first so the topmost flyout doesn't cover the picker.
         HideFlyout();
         var picker = new CityPickerWindow();
-        picker.ShowDialog();
+        picker.Show();
     }
 
     private async void LocateButton_Click(object sender, RoutedEventArgs e)

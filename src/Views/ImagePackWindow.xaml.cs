@@ -117,9 +117,10 @@ public partial class ImagePackWindow : Window
             }
 
             ProgressPanel.Visibility = Visibility.Collapsed;
-            SetStatus(message);
-            // Reloading refreshes the installed counts shown in the subtitle.
+            // Reloading refreshes the installed counts shown in the subtitle. It clears the status,
+            // so the result is set after it.
             await LoadPacksAsync();
+            SetStatus(message);
         }
         catch (OperationCanceledException)
         {

@@ -125,6 +125,7 @@ public partial class PackWindow : Window
         finally
         {
             _busy = false;
+            _cts?.Dispose();
             _cts = null;
             InstallButton.Content = "İndir ve Kur";
             InstallButton.IsEnabled = true;

@@ -58,24 +58,40 @@ public class AudioTests
     }
 
     [Fact]
-    public async Task TurnedOffPlaysNothingAndStopCutsTheQueue()
+    public async Task TurnedOffPlaysNothingANewQueueAndStopCutTheOld()
     {
         Reset();
         ClearAdhans("2-Ogle", "4-Aksam", "Dua");
-        var ogle = Wav(Path.Combine(AppPaths.Adhans, "2-Ogle", "ogle.wav"), 0.2);
-        var aksam = Wav(Path.Combine(AppPaths.Adhans, "4-Aksam", "aksam.wav"), 5);
+        var ogle = Wav(Path.Combine(AppPaths.Adhans, "2-Ogle", "ogle.wav"), 5);
+        var aksam = Wav(Path.Combine(AppPaths.Adhans, "4-Aksam", "aksam.wav"), 0.3);
         var dua = Wav(Path.Combine(AppPaths.Adhans, "Dua", "dua.wav"), 0.2);
+        MediaService.Instance.Play(Music(("şarkı.wav", 3))[0]);
         int from = Log("afplay.log").Length;
         ConfigService.Instance.Config.AdhanEnabled = false;
         AdhanService.Instance.OnPrayerTime(PrayerType.Dhuhr);
         ConfigService.Instance.Config.AdhanEnabled = true;
 
+        // Öğle's queue starts just as the Akşam ezanı ends: neither waits on the other, and that end
+        // does not move Öğle's queue on to its Dua.
         AdhanService.Instance.OnPrayerTime(PrayerType.Maghrib);
-        await WaitFor(() => Played(from, aksam).Length > 0);
+        var cut = Task.Run(() =>
+        {
+            lock (Field<object>(AdhanService.Instance, "_lock"))
+            {
+                SpinWait.SpinUntil(() => Played(from).Contains("end " + aksam), 5000);
+                Thread.Sleep(300);
+                AdhanService.Instance.OnPrayerTime(PrayerType.Dhuhr);
+            }
+        });
+        Assert.Same(cut, await Task.WhenAny(cut, Task.Delay(5000)));
+        await Task.Delay(1000);
         Assert.True(AdhanService.Instance.IsPlaying);
+        Assert.False(State().Playing);
         AdhanService.Instance.Stop();
         await Task.Delay(1000);
-        Assert.Equal(["play " + aksam], Played(from, ogle, aksam, dua));
+        Assert.Equal(["play " + aksam, "end " + aksam, "play " + ogle], Played(from, ogle, aksam, dua));
+        // The music the ezan paused plays on.
+        Assert.True(State().Playing);
         Assert.False(AdhanService.Instance.IsPlaying);
     }
 
