@@ -47,7 +47,7 @@ public class App : Application
     private NativeMenuItem? _updateItem;
     private static readonly TimeSpan UpdateInterval = TimeSpan.FromHours(6);
 
-    public static App? Current2 => Current as App;
+    public static App? Instance => Current as App;
 
     public override void Initialize() => AvaloniaXamlLoader.Load(this);
 

@@ -20,9 +20,9 @@ public partial class HomeWindow : Window
         AppVersionText.Text = "Ezan Vakti v" +
                               (Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "");
 
-        CityButton.Click += (_, _) => App.Current2?.OpenCityPicker();
-        PacksButton.Click += (_, _) => App.Current2?.OpenPacks(PackKind.Image);
-        SaverButton.Click += (_, _) => App.Current2?.ShowScreensaver(true);
+        CityButton.Click += (_, _) => App.Instance?.OpenCityPicker();
+        PacksButton.Click += (_, _) => App.Instance?.OpenPacks(PackKind.Image);
+        SaverButton.Click += (_, _) => App.Instance?.ShowScreensaver(true);
         MdPrev.Click += (_, _) => MediaService.Instance.Prev();
         MdNext.Click += (_, _) => MediaService.Instance.Next();
         MdPlay.Click += (_, _) => MediaService.Instance.Toggle();
