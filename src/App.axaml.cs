@@ -223,9 +223,8 @@ public class App : Application
         }
         // Tesbihat gecikmesi
         var delayMenu = new NativeMenu();
-        foreach (int m in new[] { 5, 10, 15, 20, 30, 45 })
+        foreach (int value in new[] { 5, 10, 15, 20, 30, 45 })
         {
-            int value = m;
             // The toggled value is ignored. The chosen delay is stored and the whole tray is
             // rebuilt, so only the matching entry comes back checked, giving radio-button
             // behaviour.
@@ -306,9 +305,8 @@ public class App : Application
 
         // Boşta kalma süresi
         var delays = new NativeMenu();
-        foreach (int m in new[] { 3, 5, 10, 15, 30 })
+        foreach (int value in new[] { 3, 5, 10, 15, 30 })
         {
-            int value = m;
             var item = new NativeMenuItem($"{value} dakika")
             {
                 ToggleType = NativeMenuItemToggleType.CheckBox,
@@ -330,9 +328,8 @@ public class App : Application
 
         // Görsel süresi
         var slides = new NativeMenu();
-        foreach (int s in new[] { 5, 8, 12, 20, 30, 60 })
+        foreach (int value in new[] { 5, 8, 12, 20, 30, 60 })
         {
-            int value = s;
             var item = new NativeMenuItem($"{value} saniye")
             {
                 ToggleType = NativeMenuItemToggleType.CheckBox,
