@@ -666,6 +666,7 @@ public class App : Application
     private void Quit()
     {
         AdhanService.Instance.Stop();
+        MediaService.Instance.Stop();
         _timer?.Stop();
         if (_tray != null)
         {

@@ -166,6 +166,12 @@ public sealed class MediaService
         Raise();
     }
 
+    /// <summary>Çalan ya da duraklatılmış müziği bitirir; program kapanırken.</summary>
+    public void Stop()
+    {
+        lock (_lock) StopPlayer();
+    }
+
     private void Pause()
     {
         Signal(SigStop);

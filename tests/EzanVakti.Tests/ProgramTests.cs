@@ -31,18 +31,36 @@ public class ProgramTests
         return (p.ExitCode, output + stderr.Result);
     }
 
-    [Fact]
-    public void StartsInTheTrayAndQuitsFromIt()
+    /// <summary>Starts the program beside a tray host, lets tray-quit.py click "Çıkış", then ends any music that outlived it and says so.</summary>
+    private static string RunAndQuitFromTray(string home, string quitArgs = "")
     {
         var tray = Path.Combine(TestEnv.Repo, "..", "shared", "tray", "sniwatch.py");
         var quit = Path.Combine(AppContext.BaseDirectory, "tray-quit.py");
-        var (code, output) = Run(Home(new { }), "dbus-run-session", "--", "bash", "-c",
+        var (code, output) = Run(home, "dbus-run-session", "--", "bash", "-c",
             $"/usr/bin/python3 '{tray}' >/dev/null & sleep 1; dotnet '{Dll}' & app=$!; " +
-            $"/usr/bin/python3 '{quit}' || kill $app; wait $app; echo exit=$?");
+            $"/usr/bin/python3 '{quit}' {quitArgs} || kill $app; wait $app; echo exit=$?; sleep 1; " +
+            "pkill -9 -f \"afplay $HOME/\" && echo music=left; true");
         Assert.Equal(0, code);
+        return output;
+    }
+
+    [Fact]
+    public void StartsInTheTrayAndQuitsFromIt()
+    {
+        var output = RunAndQuitFromTray(Home(new { }));
         Assert.Contains("Şehir seçilmedi\n📍 Şehir seçilmedi\n", output);
         Assert.Contains("Bugünün Vakitleri", output);
         Assert.Contains("exit=0\n", output);
+    }
+
+    [Fact]
+    public void QuitEndsThePlayingMusic()
+    {
+        var home = Home(new { });
+        TestEnv.Wav(Path.Combine(home, "Library", "Application Support", "EzanVakti", "Medya", "Ilahiler", "Bir Ilahi.wav"), 300);
+        var output = RunAndQuitFromTray(home, "--play");
+        Assert.Contains("exit=0\n", output);
+        Assert.DoesNotContain("music=left", output);
     }
 
     [Fact]

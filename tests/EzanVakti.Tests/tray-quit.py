@@ -1,7 +1,8 @@
 #!/usr/bin/python3
 # Waits for the program's tray menu (over dbus, registered with ../shared/tray/sniwatch.py), prints
-# its labels, then clicks the item labelled exactly "Çıkış".
-import sys, time, dbus
+# its labels, then clicks the item labelled exactly "Çıkış". With --play it first opens "Ana Ekran" and
+# clicks the player's ▶ (xdotool, at its place in the window) and waits for the afplay stand-in.
+import os, subprocess, sys, time, dbus
 bus = dbus.SessionBus()
 for _ in range(240):
     try:
@@ -19,5 +20,18 @@ for _ in range(240):
 else:
     sys.exit('no tray menu')
 print('\n'.join(label for _, label in labels), flush=True)
-quit_id = next(i for i, label in labels if label == 'Çıkış')
-menu.Event(quit_id, 'clicked', dbus.Int32(0), dbus.UInt32(int(time.time())), dbus_interface='com.canonical.dbusmenu')
+def click(label):
+    item = next(i for i, l in labels if l == label)
+    menu.Event(item, 'clicked', dbus.Int32(0), dbus.UInt32(int(time.time())), dbus_interface='com.canonical.dbusmenu')
+if '--play' in sys.argv:
+    click('🕌 Ana Ekran')
+    window = subprocess.run(['xdotool', 'search', '--sync', '--name', '^Ezan Vakti$'], capture_output=True, text=True).stdout.split()[0]
+    time.sleep(2)
+    subprocess.run(['xdotool', 'mousemove', '--window', window, '105', '637', 'click', '1'], check=True)
+    for _ in range(40):
+        if subprocess.run(['pgrep', '-f', 'afplay ' + os.environ['HOME']], stdout=subprocess.DEVNULL).returncode == 0:
+            break
+        time.sleep(0.5)
+    else:
+        sys.exit('no music')
+click('Çıkış')
